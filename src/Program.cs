@@ -13,7 +13,7 @@ namespace TwitPic_Exporter
             String api_url = "http://api.twitpic.com/2/users/show.json?username=exampleuser&page=";
             int pages = 134;
             // Output goes to a folder two levels above the working directory.
-            String output_path = Directory.GetParent(Directory.GetCurrentDirectory()).Parent.FullName + "\\exported_images\\";
+            String output_path = Directory.GetParent(Directory.GetCurrentDirectory()).Parent.FullName + "/exported_images/";
 
             for (var i = 37; i <= pages; ++i)
             {
