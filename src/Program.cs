@@ -70,11 +70,12 @@ namespace TwitPic_Exporter
                         catch (WebException)
                         {
                             // Wait ten seconds before retrying; after three failed attempts the
-                            // image is skipped.
+                            // image is skipped and reported below.
                             Thread.Sleep(10000);
                             attemp++;
                         }
                     }
+                    if (!success) Console.Error.WriteLine("failed to download " + filename + " from " + url);
                 }
             }
         }
