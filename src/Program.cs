@@ -56,8 +56,8 @@ namespace TwitPic_Exporter
                     
                     // try download 3 times
                     bool success = false;
-                    int attemp = 0;
-                    while (!success && attemp < 3)
+                    int attempt = 0;
+                    while (!success && attempt < 3)
                     {
                         try
                         {
@@ -72,7 +72,7 @@ namespace TwitPic_Exporter
                             // Wait ten seconds before retrying; after three failed attempts the
                             // image is skipped and reported below.
                             Thread.Sleep(10000);
-                            attemp++;
+                            attempt++;
                         }
                     }
                     if (!success) Console.Error.WriteLine("failed to download " + filename + " from " + url);
