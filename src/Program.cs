@@ -37,8 +37,7 @@ namespace TwitPic_Exporter
                     var timestamp = Convert.ToDateTime(image["timestamp"]);
                     String url = "http://twitpic.com/show/full/" + short_id;
                     String filename = Uri.UnescapeDataString(text).Replace(" ", "-").ToLower();
-                    var invalids = Path.GetInvalidFileNameChars();
-                    foreach (char invalidc in invalids)
+                    foreach (char invalidc in Path.GetInvalidFileNameChars())
                     {
                         filename = filename.Replace(invalidc, '-');
                     }
